@@ -1,0 +1,25 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using Gosposhlina.Core.Calculation;
+using Windows.Storage;
+using Windows.Storage.Pickers;
+using WinRT.Interop;
+
+namespace Gosposhlina.App.Services
+{
+    /// <summary>
+    /// Record equality compares History by list reference, so states with separately built but
+    /// identical lists are unequal.
+    /// </summary>
+    public sealed record CalculatorWorkspaceState(
+        int Version,
+        ArithmeticState Arithmetic,
+        int ClaimKindIndex,
+        int PayerIndex,
+        bool IsConsumerProtection,
+        decimal? Memory,
+        List<CalculationHistoryEntry> History);
+}
