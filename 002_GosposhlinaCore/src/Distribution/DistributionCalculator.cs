@@ -176,13 +176,13 @@ public static class DistributionCalculator
                 issues.Add(Issue(ValidationSeverity.Warning, ValidationEntityType.Claim, claim.Id,
                     "У требования не указаны ответчики.", "Выберите участников, к которым предъявлено требование."));
             if (claim.IsMonetary && claim.ResultStatus == ClaimResultStatus.SatisfiedPartially
-                    && claim.SuccessCalculationMode == SuccessCalculationMode.CalculateByAmount
+                    && claim.SuccessCalculationMode == SuccessCalculationMode.ByAmount
                     && claim.AmountClaimed <= 0)
                 issues.Add(Issue(ValidationSeverity.Warning, ValidationEntityType.Claim, claim.Id,
                     "Частичное удовлетворение указано без суммы заявленных требований.",
                     "Заполните заявленную и удовлетворённую суммы либо выберите ручной процент успеха."));
             if (!claim.IsMonetary && claim.ResultStatus == ClaimResultStatus.SatisfiedPartially
-                    && claim.SuccessCalculationMode == SuccessCalculationMode.CalculateByAmount)
+                    && claim.SuccessCalculationMode == SuccessCalculationMode.ByAmount)
                 issues.Add(Issue(ValidationSeverity.Info, ValidationEntityType.Claim, claim.Id,
                     "Частично удовлетворено неимущественное требование.",
                     "Для неимущественных требований пропорция по сумме не применяется автоматически; при необходимости задайте ручной процент."));
@@ -282,7 +282,7 @@ public static class DistributionCalculator
             // Ranged pattern: it relies on the enum order placing all higher-court stage types
             // between the appellate and the supervisory review values.
             if (!stage.ParentStageId.HasValue
-                && stage.StageType is >= StageType.AppellateInstance and <= StageType.ReviewBySupervisoryInstance)
+                && stage.StageType is >= StageType.Appeal and <= StageType.Supervision)
             {
                 // Автосвязь работает только в простом деле с одной стадией первой
                 // инстанции. В делах с несколькими исками ошибочная привязка опаснее,
@@ -358,7 +358,7 @@ public static class DistributionCalculator
             ? claim.SuccessCalculationMode == SuccessCalculationMode.Manual
                 ? Clamp(claim.ManualSuccessPercent / 100d)
                 : 1d
-            : claim.SuccessCalculationMode == SuccessCalculationMode.CalculateByAmount && claim.AmountClaimed > 0
+            : claim.SuccessCalculationMode == SuccessCalculationMode.ByAmount && claim.AmountClaimed > 0
                 ? Clamp(claim.AmountSatisfied / claim.AmountClaimed)
                 : Clamp(claim.ManualSuccessPercent / 100d)
     };
@@ -396,7 +396,7 @@ public static class DistributionCalculator
             return [stage.ParentStageId.Value];
 
         // Вышестоящая стадия без явной связи относится к первой инстанции дела.
-        if (stage.StageType is >= StageType.AppellateInstance and <= StageType.ReviewBySupervisoryInstance)
+        if (stage.StageType is >= StageType.Appeal and <= StageType.Supervision)
         {
             Guid? firstInstanceId = distributionCase.Stages.FirstOrDefault(s => s.StageType == StageType.FirstInstance)?.Id;
             if (firstInstanceId.HasValue)
@@ -987,8 +987,8 @@ public static class DistributionCalculator
     };
 
     private static double Clamp(double value) => Math.Min(Math.Max(value, 0d), 1d);
-    private static bool IsComplaint(ClaimType claimType) => claimType is ClaimType.ComplaintAgainstDecision or
-        ClaimType.ComplaintAgainstDecreeRefusal or ClaimType.ComplaintAgainstResolution or ClaimType.ComplaintAgainstRefusal;
+    private static bool IsComplaint(ClaimType claimType) => claimType is ClaimType.AppealComplaint or
+        ClaimType.CassationComplaint or ClaimType.PrivateComplaint or ClaimType.SupervisionComplaint;
 
     private static string? TrimmedNonEmpty(string? value) =>
         string.IsNullOrWhiteSpace(value) ? null : value.Trim();

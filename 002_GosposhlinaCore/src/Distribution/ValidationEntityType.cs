@@ -11,5 +11,6 @@ public enum ValidationEntityType
     Expense,
     StateDuty,
     AllocationRule,
-    AllocationResult
+    AllocationResult,
+    Case
 }
