@@ -32,7 +32,7 @@ public sealed partial class AppSettingsService : ObservableObject
     /// </summary>
     public AppSettingsService()
     {
-        _feeMode = LoadEnum(FeeModeKey, FeeMode.Auto);
+        _feeMode = LoadEnum(FeeModeKey, FeeMode.Ru09092024);
         _themeName = AppDataStore.ReadSetting(ThemeKey) as string ?? "Default";
         _courtsApiToken = AppDataStore.ReadSetting(CourtsApiTokenKey) as string ?? "";
         _calculateClaimAboveOrderLimit = AppDataStore.ReadSetting("CalculateClaimAboveOrderLimit") is bool b && b;

@@ -34,7 +34,7 @@ public sealed class CalculationHistoryItem
     private static string FormatFee(decimal? amount, FeeResultStatus? status) =>
         amount is not null
             ? MoneyFormatter.FormatRub((double)amount.Value)
-            : status is FeeResultStatus.Invalid or FeeResultStatus.TooLarge
+            : status is FeeResultStatus.InvalidInput or FeeResultStatus.NotApplicable
                 ? "Недоступен"
                 : "—";
 

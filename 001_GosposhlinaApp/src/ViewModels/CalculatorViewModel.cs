@@ -72,7 +72,7 @@ public sealed partial class CalculatorViewModel : ObservableObject, IDisposable
         Refresh();
         if (!succeeded) return;
         // This is built after Refresh, so the fee results and explanations match the new value.
-        var entry = new CalculationHistoryEntry(Guid.NewGuid(), DateTimeOffset.UtcNow, _arithmetic.Value, ExpressionText, MakeRequest(CourtType.Soyu), FeeAmount(_soyuResult), SoyuExplanation, new CalculationFeeSnapshot(FeeAmount(_arbitrazhResult), ArbitrazhExplanation, _arbitrazhResult?.Status), _soyuResult?.Status);
+        var entry = new CalculationHistoryEntry(Guid.NewGuid(), DateTimeOffset.UtcNow, _arithmetic.Value, ExpressionText, MakeRequest(CourtType.CommonJurisdiction), FeeAmount(_soyuResult), SoyuExplanation, new CalculationFeeSnapshot(FeeAmount(_arbitrazhResult), ArbitrazhExplanation, _arbitrazhResult?.Status), _soyuResult?.Status);
         // Newest entries go first. The oldest are dropped beyond 100, and the list is saved after
         // every successful token.
         History.Insert(0, new(entry)); while (History.Count > 100) History.RemoveAt(History.Count - 1); Save();
@@ -126,14 +126,14 @@ public sealed partial class CalculatorViewModel : ObservableObject, IDisposable
     /// <summary>
     /// The claim amount is passed to the fee calculator as a double.
     /// </summary>
-    private FeeRequest MakeRequest(CourtType court) => new(_settings.FeeMode, court, InstanceType.FirstInstance, false, false, LawType.Unknown, (double)_arithmetic.Value, false);
+    private FeeRequest MakeRequest(CourtType court) => new(_settings.FeeMode, court, InstanceType.First, false, false, LawType.Individual, (double)_arithmetic.Value, false);
     private static decimal? FeeAmount(FeeResult? result) => result is { IsSuccess: true } ? (decimal?)result.Amount : null;
     private static string FeeDisplay(FeeResult? result) => result is null ? "—" : result.IsSuccess ? MoneyFormatter.FormatRub(result.Amount) : "Недоступен";
     /// <summary>
     /// An order-required failure shows the order limit. Any other failure asks the user to check
     /// the claim amount.
     /// </summary>
-    private static string FeeWarning(FeeResult? result, string orderLimit) => result is { IsSuccess: false } ? result.Status != FeeResultStatus.CourtOrderRequired ? "Проверьте цену иска" : $"Приказ: до {orderLimit} ₽" : "";
+    private static string FeeWarning(FeeResult? result, string orderLimit) => result is { IsSuccess: false } ? result.Status != FeeResultStatus.NotApplicable ? "Проверьте цену иска" : $"Приказ: до {orderLimit} ₽" : "";
 
     private void Refresh()
     {
@@ -145,7 +145,7 @@ public sealed partial class CalculatorViewModel : ObservableObject, IDisposable
         // A zero value or an error leaves both fees at "—".
         if (!HasError && _arithmetic.Value != 0M)
         {
-            _soyuResult = _fees.Calculate(MakeRequest(CourtType.Soyu)); _arbitrazhResult = _fees.Calculate(MakeRequest(CourtType.Arbitrazh));
+            _soyuResult = _fees.Calculate(MakeRequest(CourtType.CommonJurisdiction)); _arbitrazhResult = _fees.Calculate(MakeRequest(CourtType.Arbitrazh));
         }
         SoyuFeeDisplay = FeeDisplay(_soyuResult); ArbitrazhFeeDisplay = FeeDisplay(_arbitrazhResult);
         SoyuExplanation = _soyuResult?.Explanation ?? "Введите положительную цену иска."; ArbitrazhExplanation = _arbitrazhResult?.Explanation ?? "Введите положительную цену иска.";

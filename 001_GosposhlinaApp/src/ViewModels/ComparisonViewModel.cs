@@ -14,9 +14,9 @@ public sealed partial class ComparisonViewModel : ObservableObject
     public string[] Courts { get; } = ["Суд общей юрисдикции", "Арбитражный суд"];
     public string[] Instances { get; } = ["1 инстанция (иск)", "Апелляция", "Кассация", "ВС РФ (кассация)", "ВС РФ (надзор)"];
     public string[] Payers { get; } = ["Физическое лицо", "Юридическое лицо"];
-    public string Title1995 { get; } = FeeMode.MarMay1995.GetShortTitle();
-    public string Title2005 { get; } = FeeMode.Dec2005.GetShortTitle();
-    public string Title2024 { get; } = FeeMode.Effective2024.GetShortTitle();
+    public string Title1995 { get; } = FeeMode.Ru31121995_31122004.GetShortTitle();
+    public string Title2005 { get; } = FeeMode.Ru01012005_08092024.GetShortTitle();
+    public string Title2024 { get; } = FeeMode.Ru09092024.GetShortTitle();
     public ObservableCollection<ComparisonRowViewModel> Rows { get; } = [];
     public ObservableCollection<ComparisonChartPoint> Chart1995 { get; } = [];
     public ObservableCollection<ComparisonChartPoint> Chart2005 { get; } = [];
@@ -92,11 +92,11 @@ public sealed partial class ComparisonViewModel : ObservableObject
         // Instance indices are offset by one: list index 0 maps to enum value 1. Reordering the
         // Instances array changes which instance is requested.
         var request = new FeeEditionComparisonRequest(
-            CourtIndex == 0 ? CourtType.GeneralCourt : CourtType.ArbitrationCourt,
+            CourtIndex == 0 ? CourtType.CommonJurisdiction : CourtType.Arbitrazh,
             (InstanceType)(InstanceIndex + 1),
             IsCourtOrder,
             IsConsumerProtection,
-            PayerIndex == 0 ? LawType.Individual : LawType.Legal,
+            PayerIndex == 0 ? LawType.Individual : LawType.LegalEntity,
             MinClaim,
             MaxClaim,
             CalculateClaimAboveOrderLimit);

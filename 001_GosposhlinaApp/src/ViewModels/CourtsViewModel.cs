@@ -24,7 +24,7 @@ public sealed partial class CourtsViewModel : ObservableObject
         // A token change updates both token flags and reloads the types and results.
         AppServices.Settings.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(Gosposhlina.Core.Models.AppSettings.CourtsApiToken))
+            if (e.PropertyName == nameof(AppSettingsService.CourtsApiToken))
             {
                 OnPropertyChanged(nameof(HasToken));
                 OnPropertyChanged(nameof(NeedsToken));

@@ -34,7 +34,7 @@ public sealed partial class ExpressCalcViewModel : ObservableObject
         _claimAmount = AppServices.Settings.ExpressClaimAmount;
 
         // Only a fee mode change recalculates; other settings changes are ignored here.
-        AppServices.Settings.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(SettingsService.FeeMode)) Recalculate(); };
+        AppServices.Settings.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(AppSettingsService.FeeMode)) Recalculate(); };
         // Needed here because the direct field assignment raised no change notification.
         Recalculate();
     }
@@ -48,12 +48,12 @@ public sealed partial class ExpressCalcViewModel : ObservableObject
 
         // СОЮ — исковое производство.
         var soyuClaimResult = calc.Calculate(new FeeRequest(
-            feeMode, CourtType.Soyu, InstanceType.FirstInstance, false, false, LawType.None, ClaimAmount, false));
+            feeMode, CourtType.CommonJurisdiction, InstanceType.First, false, false, LawType.Individual, ClaimAmount, false));
         SoyuClaim = Format(soyuClaimResult);
 
         // СОЮ — судебный приказ.
         var soyuOrderResult = calc.Calculate(new FeeRequest(
-            feeMode, CourtType.Soyu, InstanceType.FirstInstance, true, false, LawType.None, ClaimAmount, false));
+            feeMode, CourtType.CommonJurisdiction, InstanceType.First, true, false, LawType.Individual, ClaimAmount, false));
         SoyuOrder = Format(soyuOrderResult);
         // On failure the warning shows the explanation instead, so the order row says why it is
         // unavailable.
@@ -61,12 +61,12 @@ public sealed partial class ExpressCalcViewModel : ObservableObject
 
         // Арбитраж — исковое производство.
         var arbClaimResult = calc.Calculate(new FeeRequest(
-            feeMode, CourtType.Arbitrazh, InstanceType.FirstInstance, false, false, LawType.None, ClaimAmount, false));
+            feeMode, CourtType.Arbitrazh, InstanceType.First, false, false, LawType.Individual, ClaimAmount, false));
         ArbitrazhClaim = Format(arbClaimResult);
 
         // Арбитраж — судебный приказ.
         var arbOrderResult = calc.Calculate(new FeeRequest(
-            feeMode, CourtType.Arbitrazh, InstanceType.FirstInstance, true, false, LawType.None, ClaimAmount, false));
+            feeMode, CourtType.Arbitrazh, InstanceType.First, true, false, LawType.Individual, ClaimAmount, false));
         ArbitrazhOrder = Format(arbOrderResult);
         ArbitrazhOrderWarning = arbOrderResult.IsSuccess ? arbOrderResult.Warning : arbOrderResult.Explanation;
     }

@@ -59,9 +59,9 @@ public sealed partial class FullCalcViewModel : ObservableObject
     {
         var mode = AppServices.Settings.FeeMode;
         var req = new FeeRequest(mode,
-            CourtIndex == 0 ? CourtType.GeneralJurisdiction : CourtType.Arbitration,
+            CourtIndex == 0 ? CourtType.CommonJurisdiction : CourtType.Arbitrazh,
             (InstanceType)(InstanceIndex + 1), IsCourtOrder, IsConsumerProtection,
-            PayerIndex == 0 ? LawType.NaturalPerson : LawType.LegalEntity, ClaimAmount, CalculateClaimAboveOrderLimit);
+            PayerIndex == 0 ? LawType.Individual : LawType.LegalEntity, ClaimAmount, CalculateClaimAboveOrderLimit);
         var r = AppServices.Calculator.Calculate(req);
         // A failed result shows a dash but keeps its explanation.
         ResultAmount = r.IsSuccess ? MoneyFormatter.FormatRub(r.Amount) : "—";

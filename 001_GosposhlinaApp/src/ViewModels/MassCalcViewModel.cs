@@ -37,10 +37,10 @@ public sealed partial class MassCalcViewModel : ObservableObject
 
         AppServices.Settings.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(AppSettings.FeeMode)) Recalculate();
+            if (e.PropertyName == nameof(AppSettingsService.FeeMode)) Recalculate();
             // The generated setter ignores an unchanged value, so the write-back to settings in
             // OnCalculateClaimAboveOrderLimitChanged does not loop.
-            if (e.PropertyName == nameof(AppSettings.CalculateClaimAboveOrderLimit)) CalculateClaimAboveOrderLimit = AppServices.Settings.CalculateClaimAboveOrderLimit;
+            if (e.PropertyName == nameof(AppSettingsService.CalculateClaimAboveOrderLimit)) CalculateClaimAboveOrderLimit = AppServices.Settings.CalculateClaimAboveOrderLimit;
         };
         Recalculate();
     }
@@ -80,11 +80,11 @@ public sealed partial class MassCalcViewModel : ObservableObject
         // checked box is ignored for the arbitration court.
         var req = new FeeRequest(
             AppServices.Settings.FeeMode,
-            CourtIndex == 0 ? CourtType.GeneralJurisdiction : CourtType.Arbitration,
+            CourtIndex == 0 ? CourtType.CommonJurisdiction : CourtType.Arbitrazh,
             InstanceType.First,
             IsCourtOrder,
             IsConsumerProtection && ConsumerAvailable,
-            LawType.Personal, 0, CalculateClaimAboveOrderLimit);
+            LawType.Individual, 0, CalculateClaimAboveOrderLimit);
 
         BatchFeeResult result = BatchFeeCalculator.Calculate(InputText, req, AppServices.Calculator);
 

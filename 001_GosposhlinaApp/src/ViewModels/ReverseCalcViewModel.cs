@@ -24,7 +24,7 @@ public sealed partial class ReverseCalcViewModel : ObservableObject
 
         AppServices.Settings.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(AppSettings.FeeMode)) Recalculate();
+            if (e.PropertyName == nameof(AppSettingsService.FeeMode)) Recalculate();
         };
 
         Recalculate();
@@ -43,7 +43,7 @@ public sealed partial class ReverseCalcViewModel : ObservableObject
     {
         var req = new ReverseFeeRequest(
             AppServices.Settings.FeeMode,
-            CourtIndex == 0 ? CourtType.GeneralJurisdiction : CourtType.Arbitration,
+            CourtIndex == 0 ? CourtType.CommonJurisdiction : CourtType.Arbitrazh,
             FeeAmount);
 
         var res = AppServices.Calculator.Reverse(req);

@@ -12,9 +12,9 @@ public sealed partial class SettingsViewModel : ObservableObject
     /// </summary>
     public string[] FeeModes { get; } =
     [
-        FeeModeExtensions.GetTitle(FeeMode.LawSince2023),
-        FeeModeExtensions.GetTitle(FeeMode.LawSince2025),
-        FeeModeExtensions.GetTitle(FeeMode.MixedApprox)
+        FeeModeExtensions.GetTitle(FeeMode.Ru09092024),
+        FeeModeExtensions.GetTitle(FeeMode.Ru01012005_08092024),
+        FeeModeExtensions.GetTitle(FeeMode.Ru31121995_31122004)
     ];
 
     public string[] Themes { get; } = ["Как в системе", "Светлая", "Тёмная"];

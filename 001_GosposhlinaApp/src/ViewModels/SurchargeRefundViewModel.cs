@@ -67,17 +67,17 @@ public sealed partial class SurchargeRefundViewModel : ObservableObject
     private void Recalculate()
     {
         // Any index other than 0 counts as arbitration.
-        var court = CourtIndex == 0 ? CourtType.GeneralJurisdiction : CourtType.Arbitration;
+        var court = CourtIndex == 0 ? CourtType.CommonJurisdiction : CourtType.Arbitrazh;
         var mode = AppServices.Settings.FeeMode;
         // The two requests differ only in amount: first instance and a general claim, never the
         // second flag.
         FeeRequest Make(double amount) => new(
             mode,
             court,
-            InstanceType.FirstInstance,
+            InstanceType.First,
             IsCourtOrder,
             false,
-            LawType.GeneralClaim,
+            LawType.Individual,
             amount,
             CalculateClaimAboveOrderLimit);
 

@@ -1,5 +1,11 @@
 namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
 {
+    internal static class NativeMethods
+    {
+        [global::System.Runtime.InteropServices.DllImport("Microsoft.WindowsAppRuntime.dll", CharSet = global::System.Runtime.InteropServices.CharSet.Unicode, ExactSpelling = true)]
+        internal static extern int WindowsAppRuntime_EnsureIsLoaded();
+    }
+
     /// <summary>
     /// Initializes the product using the WindowsAppSDK.
     /// </summary>
@@ -12,9 +18,9 @@ namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
         {
             // BaseDirectory is the directory containing bundled/dependent files.
             // The Package root is next to the executable in a standard project.
-            System.Environment.SetEnvironmentVariable(
+            global::System.Environment.SetEnvironmentVariable(
                 "MICROSOFT_WINDOWSAPPRUNTIME_BASE_DIRECTORY",
-                System.AppContext.BaseDirectory);
+                global::System.AppContext.BaseDirectory);
 
             // Must stay after the variable assignment so the base directory is already set when
             // the runtime is loaded.

@@ -8,7 +8,7 @@ namespace Microsoft.Windows.ApplicationModel.WindowsAppRuntime.Common
         /// <summary>
         /// Initializes the WindowsAppSDK before any other code runs.
         /// </summary>
-        [System.Runtime.CompilerServices.ModuleInitializer]
+        [global::System.Runtime.CompilerServices.ModuleInitializer]
         internal static void InitializeWindowsAppSDK()
         {
             // Module initializers run before any other code in this assembly, so the runtime is
