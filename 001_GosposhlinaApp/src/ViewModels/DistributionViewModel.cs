@@ -25,10 +25,10 @@ public sealed partial class DistributionViewModel : ObservableObject
     /// </summary>
     public string[] CourtSystems { get; } = new[]
     {
-        DistributionDisplayNames.CourtSystem(CourtSystem.Arbitrage),
-        DistributionDisplayNames.CourtSystem(CourtSystem.General),
-        DistributionDisplayNames.CourtSystem(CourtSystem.Commerce),
-        DistributionDisplayNames.CourtSystem(CourtSystem.ACG)
+        DistributionDisplayNames.CourtSystem(CourtSystem.Apk),
+        DistributionDisplayNames.CourtSystem(CourtSystem.Gpk),
+        DistributionDisplayNames.CourtSystem(CourtSystem.Other),
+        DistributionDisplayNames.CourtSystem(CourtSystem.Kas)
     };
 
     /// <summary>
@@ -36,11 +36,11 @@ public sealed partial class DistributionViewModel : ObservableObject
     /// </summary>
     public string[] ResultStatuses { get; } = new[]
     {
-        DistributionDisplayNames.ClaimResult(ClaimResultStatus.FullSatisfied),
-        DistributionDisplayNames.ClaimResult(ClaimResultStatus.PartialSatisfied),
+        DistributionDisplayNames.ClaimResult(ClaimResultStatus.SatisfiedFully),
+        DistributionDisplayNames.ClaimResult(ClaimResultStatus.SatisfiedPartially),
         DistributionDisplayNames.ClaimResult(ClaimResultStatus.Rejected),
-        DistributionDisplayNames.ClaimResult(ClaimResultStatus.NotConsideredOrLeft),
-        DistributionDisplayNames.ClaimResult(ClaimResultStatus.Unknown)
+        DistributionDisplayNames.ClaimResult(ClaimResultStatus.LeftWithoutConsideration),
+        DistributionDisplayNames.ClaimResult(ClaimResultStatus.Pending)
     };
 
     /// <summary>
@@ -187,7 +187,7 @@ public sealed partial class DistributionViewModel : ObservableObject
         // Fills in the calculator fee only when the appeal is switched on outside loading and no
         // positive amount is set yet.
         if (!_loading && value && AppealDutyAmount <= 0)
-            AppealDutyAmount = ComputeComplaintFee(Gosposhlina.Core.Models.InstanceType.Appelation);
+            AppealDutyAmount = ComputeComplaintFee(Gosposhlina.Core.Models.InstanceType.Appeal);
         Touch();
     }
 
@@ -252,9 +252,9 @@ public sealed partial class DistributionViewModel : ObservableObject
         {
             CourtSystemIndex = _case.CourtSystem switch
             {
-                CourtSystem.General => 1,
-                CourtSystem.Commerce => 2,
-                CourtSystem.ACG => 3,
+                CourtSystem.Gpk => 1,
+                CourtSystem.Other => 2,
+                CourtSystem.Kas => 3,
                 _ => 0
             };
 
@@ -271,16 +271,16 @@ public sealed partial class DistributionViewModel : ObservableObject
                 Defendant2Share = defs[1].OwnershipShare > 0 ? defs[1].OwnershipShare : 50;
             }
 
-            // Prefers the first rule with a concrete mode. It falls back to the first rule's mode,
-            // then to NotApplicable when there are no rules.
-            var mode = _case.AllocationRules.FirstOrDefault(r => r.MultiDebtorDistributionMode != MultiDebtorDistributionMode.NotApplicable)
+            // Prefers the first rule with a mode other than the equal split. It falls back to the
+            // first rule's mode, then to the equal split when there are no rules.
+            var mode = _case.AllocationRules.FirstOrDefault(r => r.MultiDebtorDistributionMode != MultiDebtorDistributionMode.Equal)
                        ?.MultiDebtorDistributionMode
                        ?? _case.AllocationRules.FirstOrDefault()?.MultiDebtorDistributionMode
-                       ?? MultiDebtorDistributionMode.NotApplicable;
+                       ?? MultiDebtorDistributionMode.Equal;
             MultiDebtorModeIndex = mode switch
             {
-                MultiDebtorDistributionMode.EqualParts => 1,
-                MultiDebtorDistributionMode.SolidatedObligation => 2,
+                MultiDebtorDistributionMode.ByOwnershipShare => 1,
+                MultiDebtorDistributionMode.Solidary => 2,
                 _ => 0
             };
 
@@ -308,7 +308,7 @@ public sealed partial class DistributionViewModel : ObservableObject
             {
                 StateDutyAmount = duty.DistributableAmount;
                 // Either marker counts as a privilege.
-                IsDutyPrivilege = duty.PaymentStatus == PaymentStatus.PrivilegedPaid
+                IsDutyPrivilege = duty.PaymentStatus == PaymentStatus.Exempted
                     || (_case.StateDutyExpenses.FirstOrDefault(d => d.ExpenseId == duty.Id)?.DutyPrivilegeApplied ?? false);
                 BudgetDutyAmount = _case.StateDutyExpenses.FirstOrDefault(d => d.ExpenseId == duty.Id)?.BudgetRecoveryAmount ?? 0;
             }
@@ -330,27 +330,27 @@ public sealed partial class DistributionViewModel : ObservableObject
 
     private static int StatusToIndex(ClaimResultStatus status) => status switch
     {
-        ClaimResultStatus.FullSatisfied => 0,
-        ClaimResultStatus.PartialSatisfied => 1,
+        ClaimResultStatus.SatisfiedFully => 0,
+        ClaimResultStatus.SatisfiedPartially => 1,
         ClaimResultStatus.Rejected => 2,
-        ClaimResultStatus.NotConsideredOrLeft => 3,
+        ClaimResultStatus.LeftWithoutConsideration => 3,
         _ => 4
     };
 
     private static ClaimResultStatus IndexToStatus(int index) => index switch
     {
-        0 => ClaimResultStatus.FullSatisfied,
-        1 => ClaimResultStatus.PartialSatisfied,
+        0 => ClaimResultStatus.SatisfiedFully,
+        1 => ClaimResultStatus.SatisfiedPartially,
         2 => ClaimResultStatus.Rejected,
-        3 => ClaimResultStatus.NotConsideredOrLeft,
-        _ => ClaimResultStatus.Unknown
+        3 => ClaimResultStatus.LeftWithoutConsideration,
+        _ => ClaimResultStatus.Pending
     };
 
     private MultiDebtorDistributionMode CurrentMultiMode() => MultiDebtorModeIndex switch
     {
-        1 => MultiDebtorDistributionMode.EqualParts,
-        2 => MultiDebtorDistributionMode.SolidatedObligation,
-        _ => MultiDebtorDistributionMode.NotApplicable
+        1 => MultiDebtorDistributionMode.ByOwnershipShare,
+        2 => MultiDebtorDistributionMode.Solidary,
+        _ => MultiDebtorDistributionMode.Equal
     };
 
     private Participant GetClaimant()
@@ -358,7 +358,7 @@ public sealed partial class DistributionViewModel : ObservableObject
            ?? _case.Participants[0];
 
     private List<Participant> GetDefendants()
-        => _case.Participants.Where(p => p.Role is ParticipantRole.Defendant or ParticipantRole.Respondent).ToList();
+        => _case.Participants.Where(p => p.Role is ParticipantRole.Defendant or ParticipantRole.RespondentToComplaint).ToList();
 
     private Claim OriginalClaim()
     {
@@ -371,10 +371,10 @@ public sealed partial class DistributionViewModel : ObservableObject
     private void SyncDutyFromCalculator()
     {
         // Index 1 maps to general courts; every other court system is priced as arbitration.
-        var courtType = CourtSystemIndex == 1 ? Gosposhlina.Core.Models.CourtType.General : Gosposhlina.Core.Models.CourtType.Arbitration;
+        var courtType = CourtSystemIndex == 1 ? Gosposhlina.Core.Models.CourtType.CommonJurisdiction : Gosposhlina.Core.Models.CourtType.Arbitrazh;
         var result = AppServices.Calculator.Calculate(new Gosposhlina.Core.Models.FeeRequest(
             AppServices.Settings.FeeMode, courtType, Gosposhlina.Core.Models.InstanceType.First, false, false,
-            Gosposhlina.Core.Models.LawType.Civil, ClaimAmount, false));
+            Gosposhlina.Core.Models.LawType.Individual, ClaimAmount, false));
         StateDutyAmount = result.Amount;
     }
 
@@ -382,14 +382,14 @@ public sealed partial class DistributionViewModel : ObservableObject
     {
         _case.CourtSystem = CourtSystemIndex switch
         {
-            1 => CourtSystem.General,
-            2 => CourtSystem.Commerce,
-            3 => CourtSystem.ACG,
-            _ => CourtSystem.Arbitrage
+            1 => CourtSystem.Gpk,
+            2 => CourtSystem.Other,
+            3 => CourtSystem.Kas,
+            _ => CourtSystem.Apk
         };
 
         var firstStageId = _case.Stages[0].Id;
-        var sideGroupId = _case.SideGroups.FirstOrDefault(g => g.SideType == SideType.Claimant)?.Id ?? _case.SideGroups.Last().Id;
+        var sideGroupId = _case.SideGroups.FirstOrDefault(g => g.SideType == SideType.ClaimantSide)?.Id ?? _case.SideGroups.Last().Id;
 
         var claimantParty = GetClaimant();
         claimantParty.Name = string.IsNullOrWhiteSpace(ClaimantName) ? "Истец" : ClaimantName.Trim();
@@ -455,7 +455,7 @@ public sealed partial class DistributionViewModel : ObservableObject
         // Full satisfaction with no satisfied amount entered is read as the whole claimed sum: 100
         // 000 claimed and 0 entered gives 100 000. A rejection forces 0. Only the case model is
         // adjusted; SatisfiedAmount in the form keeps its value.
-        if (claim.ResultStatus == ClaimResultStatus.FullSatisfied && SatisfiedAmount <= 0 && ClaimAmount > 0)
+        if (claim.ResultStatus == ClaimResultStatus.SatisfiedFully && SatisfiedAmount <= 0 && ClaimAmount > 0)
             claim.AmountSatisfied = ClaimAmount;
         if (claim.ResultStatus == ClaimResultStatus.Rejected)
             claim.AmountSatisfied = 0;
@@ -470,22 +470,22 @@ public sealed partial class DistributionViewModel : ObservableObject
         // back to the first instance in the same pass.
         SyncComplaintStage(
             HasAppeal,
-            StageType.Appellate,
-            ClaimType.AppellateComplaint,
-            DutyBasis.AppellateComplaint,
+            StageType.Appeal,
+            ClaimType.AppealComplaint,
+            DutyBasis.Appeal,
             AppealFilerIndex,
             AppealEffectIndex,
             AppealDutyAmount,
             AppealMirrorSatisfied,
             AppealMirrorResultIndex,
-            Gosposhlina.Core.Models.InstanceType.Appelation,
+            Gosposhlina.Core.Models.InstanceType.Appeal,
             "Апелляционная жалоба");
 
         SyncComplaintStage(
             HasCassation,
             StageType.Cassation,
             ClaimType.CassationComplaint,
-            DutyBasis.CassationComplaint,
+            DutyBasis.Cassation,
             CassationFilerIndex,
             CassationEffectIndex,
             CassationDutyAmount,
@@ -529,7 +529,7 @@ public sealed partial class DistributionViewModel : ObservableObject
         counterModel.AmountClaimed = CounterclaimAmount;
         counterModel.AmountSatisfied = CounterclaimSatisfied;
         counterModel.ResultStatus = IndexToStatus(CounterclaimResultIndex);
-        if (counterModel.ResultStatus == ClaimResultStatus.FullSatisfied && CounterclaimSatisfied <= 0 && CounterclaimAmount > 0)
+        if (counterModel.ResultStatus == ClaimResultStatus.SatisfiedFully && CounterclaimSatisfied <= 0 && CounterclaimAmount > 0)
             counterModel.AmountSatisfied = CounterclaimAmount;
         if (counterModel.ResultStatus == ClaimResultStatus.Rejected)
             counterModel.AmountSatisfied = 0;
@@ -562,8 +562,8 @@ public sealed partial class DistributionViewModel : ObservableObject
             _case.AllocationRules.Add(new AllocationRule
             {
                 ExpenseId = duty.Id,
-                RuleType = AllocationRuleType.ClaimantInitialCostsReturn,
-                CreditorSelectionMode = CreditorSelectionMode.ExplicitSelection
+                RuleType = AllocationRuleType.FinalCaseResult,
+                CreditorSelectionMode = CreditorSelectionMode.IncurredBy
             });
         }
 
@@ -576,7 +576,7 @@ public sealed partial class DistributionViewModel : ObservableObject
         duty.AmountPaid = IsDutyPrivilege ? 0 : StateDutyAmount;
         duty.AmountToDistribute = StateDutyAmount;
         duty.AmountConfirmed = StateDutyAmount;
-        duty.PaymentStatus = IsDutyPrivilege ? PaymentStatus.PrivilegedPaid : PaymentStatus.Paid;
+        duty.PaymentStatus = IsDutyPrivilege ? PaymentStatus.Exempted : PaymentStatus.Paid;
         duty.PaymentRecipientType = PaymentRecipientType.Budget;
 
         var meta = _case.StateDutyExpenses.FirstOrDefault(d => d.ExpenseId == duty.Id);
@@ -604,13 +604,13 @@ public sealed partial class DistributionViewModel : ObservableObject
 
         if (IsDutyPrivilege)
         {
-            rule.RuleType = AllocationRuleType.CostsReturnByCourtDecision;
-            rule.CreditorSelectionMode = CreditorSelectionMode.BudgetDischargeCreditor;
+            rule.RuleType = AllocationRuleType.JudicialDiscretion;
+            rule.CreditorSelectionMode = CreditorSelectionMode.Budget;
         }
         else
         {
-            rule.RuleType = AllocationRuleType.ClaimantInitialCostsReturn;
-            rule.CreditorSelectionMode = CreditorSelectionMode.ExplicitSelection;
+            rule.RuleType = AllocationRuleType.FinalCaseResult;
+            rule.CreditorSelectionMode = CreditorSelectionMode.IncurredBy;
         }
     }
 
@@ -724,11 +724,11 @@ public sealed partial class DistributionViewModel : ObservableObject
         var claim = OriginalClaim();
         var type = ExtraExpenseKindIndex switch
         {
-            0 => ExpenseType.RepresentativeInFirstInstance,
-            1 => ExpenseType.ExpertiseCost,
-            2 => ExpenseType.PostalCost,
-            3 => ExpenseType.NotarialCost,
-            _ => ExpenseType.OtherProcessCost
+            0 => ExpenseType.Representative,
+            1 => ExpenseType.Expert,
+            2 => ExpenseType.Postal,
+            3 => ExpenseType.Notary,
+            _ => ExpenseType.Other
         };
 
         var expense = new Expense
@@ -739,8 +739,8 @@ public sealed partial class DistributionViewModel : ObservableObject
             ExpenseSubtype = DistributionDisplayNames.ExpenseType(type),
             IncurredByParticipantId = ExtraFromBudget ? null : claimant.Id,
             PaidByParticipantId = ExtraFromBudget ? null : claimant.Id,
-            PaymentRecipientType = ExtraFromBudget ? PaymentRecipientType.Budget : PaymentRecipientType.Person,
-            PaymentStatus = ExtraFromBudget ? PaymentStatus.PaidFromBudget : PaymentStatus.Paid,
+            PaymentRecipientType = ExtraFromBudget ? PaymentRecipientType.Budget : PaymentRecipientType.Other,
+            PaymentStatus = ExtraFromBudget ? PaymentStatus.PayableToBudget : PaymentStatus.Paid,
             AmountPaid = ExtraExpenseAmount,
             AmountConfirmed = ExtraExpenseAmount,
             AmountAcceptedByCourt = ExtraExpenseAmount,
@@ -750,8 +750,8 @@ public sealed partial class DistributionViewModel : ObservableObject
         _case.AllocationRules.Add(new AllocationRule
         {
             ExpenseId = expense.Id,
-            RuleType = ExtraFromBudget ? AllocationRuleType.CostsReturnByCourtDecision : AllocationRuleType.ProcessCostDistributionBetweenClaimantAndRespondent,
-            CreditorSelectionMode = ExtraFromBudget ? CreditorSelectionMode.BudgetDischargeCreditor : CreditorSelectionMode.ExplicitSelection,
+            RuleType = ExtraFromBudget ? AllocationRuleType.JudicialDiscretion : AllocationRuleType.ProportionalToSatisfiedClaims,
+            CreditorSelectionMode = ExtraFromBudget ? CreditorSelectionMode.Budget : CreditorSelectionMode.IncurredBy,
             MultiDebtorDistributionMode = CurrentMultiMode()
         });
 
@@ -778,7 +778,7 @@ public sealed partial class DistributionViewModel : ObservableObject
         {
             StageId = _case.Stages[0].Id,
             RelatedClaimId = counter.Id,
-            ExpenseType = ExpenseType.RepresentativeInFirstInstance,
+            ExpenseType = ExpenseType.Representative,
             ExpenseSubtype = "Издержки по встречному иску",
             IncurredByParticipantId = payer.Id,
             PaidByParticipantId = payer.Id,
@@ -792,8 +792,8 @@ public sealed partial class DistributionViewModel : ObservableObject
         _case.AllocationRules.Add(new AllocationRule
         {
             ExpenseId = expense.Id,
-            RuleType = AllocationRuleType.ProcessCostDistributionBetweenClaimantAndRespondent,
-            CreditorSelectionMode = CreditorSelectionMode.ExplicitSelection,
+            RuleType = AllocationRuleType.ProportionalToSatisfiedClaims,
+            CreditorSelectionMode = CreditorSelectionMode.IncurredBy,
             MultiDebtorDistributionMode = CurrentMultiMode()
         });
 
@@ -841,21 +841,21 @@ public sealed partial class DistributionViewModel : ObservableObject
 
     private double ComputeComplaintFee(Gosposhlina.Core.Models.InstanceType instance)
     {
-        var courtType = CourtSystemIndex == 1 ? Gosposhlina.Core.Models.CourtType.General : Gosposhlina.Core.Models.CourtType.Arbitration;
+        var courtType = CourtSystemIndex == 1 ? Gosposhlina.Core.Models.CourtType.CommonJurisdiction : Gosposhlina.Core.Models.CourtType.Arbitrazh;
         var result = AppServices.Calculator.Calculate(new Gosposhlina.Core.Models.FeeRequest(
             AppServices.Settings.FeeMode, courtType, instance, false, false,
-            Gosposhlina.Core.Models.LawType.Civil, 0, false));
+            Gosposhlina.Core.Models.LawType.Individual, 0, false));
         return result.Amount;
     }
 
     private void LoadHigherInstancesFromCase()
     {
-        var appeal = _case.Stages.FirstOrDefault(s => s.StageType == StageType.Appellate);
+        var appeal = _case.Stages.FirstOrDefault(s => s.StageType == StageType.Appeal);
         HasAppeal = appeal != null;
         if (appeal != null)
         {
             AppealEffectIndex = EffectToIndex(appeal.EffectOnPreviousResult);
-            var appellate = _case.Claims.FirstOrDefault(c => c.StageId == appeal.Id && c.ClaimType == ClaimType.AppellateComplaint);
+            var appellate = _case.Claims.FirstOrDefault(c => c.StageId == appeal.Id && c.ClaimType == ClaimType.AppealComplaint);
             // With no complaint or no filer, the filer index keeps its current value. A filer
             // equal to the claimant maps to 1; anyone else maps to 0.
             if (appellate?.ClaimantParticipantId is { } filerId)
@@ -865,7 +865,7 @@ public sealed partial class DistributionViewModel : ObservableObject
             }
             var appealDuty = _case.Expenses.FirstOrDefault(e => e.ExpenseType == ExpenseType.StateDuty && e.StageId == appeal.Id);
             // Without a stored duty, the calculator fee is used.
-            AppealDutyAmount = appealDuty?.DistributableAmount ?? ComputeComplaintFee(Gosposhlina.Core.Models.InstanceType.Appelation);
+            AppealDutyAmount = appealDuty?.DistributableAmount ?? ComputeComplaintFee(Gosposhlina.Core.Models.InstanceType.Appeal);
 
             var mirror = _case.Claims.FirstOrDefault(c => c.StageId == appeal.Id && c.ClaimType == ClaimType.OriginalClaim);
             if (mirror != null)
@@ -927,16 +927,16 @@ public sealed partial class DistributionViewModel : ObservableObject
 
     private static int EffectToIndex(EffectOnPreviousResult effect) => effect switch
     {
-        EffectOnPreviousResult.ModifiedPrevious => 1,
-        EffectOnPreviousResult.CancelledPreviousRenewed => 2,
+        EffectOnPreviousResult.Changed => 1,
+        EffectOnPreviousResult.CancelledWithNewDecision => 2,
         _ => 0
     };
 
     private static EffectOnPreviousResult IndexToEffect(int index) => index switch
     {
-        1 => EffectOnPreviousResult.ModifiedPrevious,
-        2 => EffectOnPreviousResult.CancelledPreviousRenewed,
-        _ => EffectOnPreviousResult.LeftUnchanged
+        1 => EffectOnPreviousResult.Changed,
+        2 => EffectOnPreviousResult.CancelledWithNewDecision,
+        _ => EffectOnPreviousResult.NoChange
     };
 
     /// <summary>
@@ -946,22 +946,22 @@ public sealed partial class DistributionViewModel : ObservableObject
     /// </summary>
     private static StageResult EffectToStageResult(EffectOnPreviousResult effect, ClaimResultStatus mirrorStatus) => effect switch
     {
-        EffectOnPreviousResult.LeftUnchanged => StageResult.ComplaintRejected,
-        EffectOnPreviousResult.ModifiedPrevious => mirrorStatus switch
+        EffectOnPreviousResult.NoChange => StageResult.Rejected,
+        EffectOnPreviousResult.Changed => mirrorStatus switch
         {
-            ClaimResultStatus.FullSatisfied => StageResult.ComplaintSatisfiedFully,
-            ClaimResultStatus.PartialSatisfied => StageResult.ComplaintSatisfiedPartially,
-            ClaimResultStatus.Rejected => StageResult.ComplaintRejected,
-            _ => StageResult.NoDecision
+            ClaimResultStatus.SatisfiedFully => StageResult.Satisfied,
+            ClaimResultStatus.SatisfiedPartially => StageResult.PartiallySatisfied,
+            ClaimResultStatus.Rejected => StageResult.Rejected,
+            _ => StageResult.Pending
         },
-        EffectOnPreviousResult.CancelledPreviousRenewed => mirrorStatus switch
+        EffectOnPreviousResult.CancelledWithNewDecision => mirrorStatus switch
         {
-            ClaimResultStatus.FullSatisfied => StageResult.ComplaintSatisfiedFully,
-            ClaimResultStatus.PartialSatisfied => StageResult.ComplaintSatisfiedPartially,
-            ClaimResultStatus.Rejected => StageResult.ComplaintRejected,
-            _ => StageResult.NoDecision
+            ClaimResultStatus.SatisfiedFully => StageResult.Satisfied,
+            ClaimResultStatus.SatisfiedPartially => StageResult.PartiallySatisfied,
+            ClaimResultStatus.Rejected => StageResult.Rejected,
+            _ => StageResult.Pending
         },
-        _ => StageResult.Unspecified
+        _ => StageResult.Other
     };
 
     /// <summary>
@@ -1025,7 +1025,7 @@ public sealed partial class DistributionViewModel : ObservableObject
         // A cassation hangs off the last appellate stage, or off the first instance when there is
         // no appeal.
         var parentStageId = stageType == StageType.Cassation
-            ? _case.Stages.LastOrDefault(s => s.StageType == StageType.Appellate)?.Id ?? firstStageId
+            ? _case.Stages.LastOrDefault(s => s.StageType == StageType.Appeal)?.Id ?? firstStageId
             : firstStageId;
 
         var stage = stages.FirstOrDefault();
@@ -1035,8 +1035,8 @@ public sealed partial class DistributionViewModel : ObservableObject
             {
                 StageType = stageType,
                 ParentStageId = parentStageId,
-                Result = StageResult.ComplaintRejected,
-                EffectOnPreviousResult = EffectOnPreviousResult.LeftUnchanged
+                Result = StageResult.Rejected,
+                EffectOnPreviousResult = EffectOnPreviousResult.NoChange
             };
             _case.Stages.Add(stage);
             // A new stage inherits participant roles from its parent stage.
@@ -1075,9 +1075,9 @@ public sealed partial class DistributionViewModel : ObservableObject
         complaint.IsMonetary = false;
         // The complaint is Rejected when the decision was left unchanged and FullSatisfied
         // otherwise. PartialSatisfied is never set here.
-        complaint.ResultStatus = effect == EffectOnPreviousResult.LeftUnchanged
+        complaint.ResultStatus = effect == EffectOnPreviousResult.NoChange
             ? ClaimResultStatus.Rejected
-            : ClaimResultStatus.FullSatisfied;
+            : ClaimResultStatus.SatisfiedFully;
 
         EnsureComplaintDuty(stage.Id, complaint.Id, filer, dutyBasis, dutyAmount, instance, complaint.ResultStatus);
         SyncMirrors(stage, effect, mirrorSatisfied, mirrorStatus);
@@ -1097,7 +1097,7 @@ public sealed partial class DistributionViewModel : ObservableObject
                 StageId = stageId,
                 RelatedClaimId = complaintId,
                 ExpenseType = ExpenseType.StateDuty,
-                ExpenseSubtype = dutyBasis == DutyBasis.CassationComplaint ? "Госпошлина за кассационную жалобу" : "Госпошлина за апелляционную жалобу",
+                ExpenseSubtype = dutyBasis == DutyBasis.Cassation ? "Госпошлина за кассационную жалобу" : "Госпошлина за апелляционную жалобу",
                 PaymentRecipientType = PaymentRecipientType.Budget
             };
             _case.Expenses.Add(duty);
@@ -1105,8 +1105,8 @@ public sealed partial class DistributionViewModel : ObservableObject
             _case.AllocationRules.Add(new AllocationRule
             {
                 ExpenseId = duty.Id,
-                RuleType = AllocationRuleType.JointJudicialCostsBetweenClaimantAndRespondent,
-                CreditorSelectionMode = CreditorSelectionMode.ExplicitSelection
+                RuleType = AllocationRuleType.ProportionalToSatisfiedClaims,
+                CreditorSelectionMode = CreditorSelectionMode.IncurredBy
             });
         }
 
@@ -1135,11 +1135,11 @@ public sealed partial class DistributionViewModel : ObservableObject
         if (rule == null) rule = new AllocationRule { ExpenseId = duty.Id };
         if (!_case.AllocationRules.Contains(rule)) _case.AllocationRules.Add(rule);
 
-        bool complaintSatisfied = complaintResult is ClaimResultStatus.FullSatisfied or ClaimResultStatus.PartialSatisfied;
+        bool complaintSatisfied = complaintResult is ClaimResultStatus.SatisfiedFully or ClaimResultStatus.SatisfiedPartially;
         rule.RuleType = complaintSatisfied
-            ? AllocationRuleType.ClaimantInitialCostsReturn
-            : AllocationRuleType.JointJudicialCostsBetweenClaimantAndRespondent;
-        rule.CreditorSelectionMode = CreditorSelectionMode.ExplicitSelection;
+            ? AllocationRuleType.FinalCaseResult
+            : AllocationRuleType.ProportionalToSatisfiedClaims;
+        rule.CreditorSelectionMode = CreditorSelectionMode.IncurredBy;
     }
 
     private void SyncMirrors(ProceedingStage stage, EffectOnPreviousResult effect, double mirrorSatisfied, ClaimResultStatus mirrorStatus)
@@ -1147,7 +1147,7 @@ public sealed partial class DistributionViewModel : ObservableObject
         // Mirror claims are copies of the original claims on the complaint stage, holding the
         // outcome after review.
         var mirrors = _case.Claims.Where(c => c.StageId == stage.Id && c.ClaimType == ClaimType.OriginalClaim).ToList();
-        bool overturn = effect is EffectOnPreviousResult.ModifiedPrevious or EffectOnPreviousResult.CancelledPreviousRenewed;
+        bool overturn = effect is EffectOnPreviousResult.Changed or EffectOnPreviousResult.CancelledWithNewDecision;
 
         // When the decision stands, the mirrors are deleted so the first-instance outcome applies.
         if (!overturn)
@@ -1188,7 +1188,7 @@ public sealed partial class DistributionViewModel : ObservableObject
             m.ResultStatus = mirrorStatus;
             // Same normalisation as for the first-instance claim: full with nothing entered
             // becomes the claimed sum, and rejected becomes 0.
-            if (m.ResultStatus == ClaimResultStatus.FullSatisfied && mirrorSatisfied <= 0 && m.AmountClaimed > 0)
+            if (m.ResultStatus == ClaimResultStatus.SatisfiedFully && mirrorSatisfied <= 0 && m.AmountClaimed > 0)
                 m.AmountSatisfied = m.AmountClaimed;
             if (m.ResultStatus == ClaimResultStatus.Rejected)
                 m.AmountSatisfied = 0;

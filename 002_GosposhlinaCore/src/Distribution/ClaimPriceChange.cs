@@ -7,7 +7,9 @@ public sealed class ClaimPriceChange
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public Guid ClaimId { get; set; }
+    public Guid StageId { get; set; }
     public double PreviousAmount { get; set; }
     public double NewAmount { get; set; }
     public double AmountSatisfied { get; set; }
+    public string Reason { get; set; } = "";
 }

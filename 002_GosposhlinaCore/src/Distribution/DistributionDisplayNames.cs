@@ -5,6 +5,31 @@ namespace Gosposhlina.Core.Distribution;
 /// </summary>
 public static class DistributionDisplayNames
 {
+    public static string CourtSystem(CourtSystem system) => system switch
+    {
+        Distribution.CourtSystem.Gpk => "ГПК РФ (суд общей юрисдикции)",
+        Distribution.CourtSystem.Apk => "АПК РФ (арбитражный суд)",
+        Distribution.CourtSystem.Kas => "КАС РФ (административное судопроизводство)",
+        Distribution.CourtSystem.Koap => "КоАП РФ",
+        _ => "Иное"
+    };
+
+    public static string ClaimResult(ClaimResultStatus status) => status switch
+    {
+        ClaimResultStatus.SatisfiedFully => "Удовлетворено полностью",
+        ClaimResultStatus.SatisfiedPartially => "Удовлетворено частично",
+        ClaimResultStatus.Rejected => "Отказано",
+        ClaimResultStatus.Terminated => "Производство прекращено",
+        ClaimResultStatus.LeftWithoutConsideration => "Оставлено без рассмотрения",
+        ClaimResultStatus.Returned => "Возвращено",
+        ClaimResultStatus.SettlementApproved => "Утверждено мировое соглашение",
+        ClaimResultStatus.ClaimantRefused => "Отказ истца от иска",
+        ClaimResultStatus.RespondentAccepted => "Признание иска ответчиком",
+        ClaimResultStatus.ChangedByAppeal => "Изменено вышестоящим судом",
+        ClaimResultStatus.Cancelled => "Отменено",
+        _ => "Результат не определён"
+    };
+
     public static string ExpenseType(ExpenseType type) => type switch
     {
         Distribution.ExpenseType.StateDuty => "Госпошлина",

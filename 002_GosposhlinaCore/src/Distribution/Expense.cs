@@ -10,6 +10,7 @@ public sealed class Expense
     public Guid? RelatedClaimId { get; set; }
     public ClaimScope? ClaimScope { get; set; }
     public ExpenseType ExpenseType { get; set; }
+    public string ExpenseSubtype { get; set; } = "";
     public Guid? IncurredByParticipantId { get; set; }
     public Guid? PaidByParticipantId { get; set; }
     public PaymentRecipientType PaymentRecipientType { get; set; }

@@ -7,6 +7,7 @@ public sealed class Participant
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public string Name { get; set; } = "";
+    public ParticipantRole Role { get; set; }
     public double OwnershipShare { get; set; }
     public double ContractualShare { get; set; }
     public bool HasStateDutyPrivilege { get; set; }

@@ -6,4 +6,5 @@ namespace Gosposhlina.Core.Distribution;
 public sealed class SideGroup
 {
     public Guid Id { get; set; } = Guid.NewGuid();
+    public SideType SideType { get; set; }
 }

@@ -7,6 +7,7 @@ public sealed class StateDutyExpense
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public Guid ExpenseId { get; set; }
+    public DutyBasis DutyBasis { get; set; }
     public double CalculatedAmount { get; set; }
     public double ActuallyPaidAmount { get; set; }
     public double CreditedAmount { get; set; }
@@ -15,4 +16,5 @@ public sealed class StateDutyExpense
     public double RemainingAmount { get; set; }
     public double BudgetRecoveryAmount { get; set; }
     public bool DutyPrivilegeApplied { get; set; }
+    public Guid? PrivilegeHolderParticipantId { get; set; }
 }
