@@ -60,4 +60,14 @@ public class CourtsApiClientTests : IClassFixture<CourtsApiServer>
         token = CourtsApiServer.Token;
         Assert.Equal(3, (await client.GetCourtTypesAsync()).Count);
     }
+
+    [Fact]
+    public async Task An_unreachable_server_gives_a_message_naming_the_address()
+    {
+        var url = CourtsApiServer.FreeLoopbackUrl();
+        Environment.SetEnvironmentVariable("GOSPOSHLINA_COURTS_API_URL", url);
+
+        var failure = await Assert.ThrowsAsync<HttpRequestException>(() => new CourtsApiClient(() => CourtsApiServer.Token).GetCourtTypesAsync());
+        Assert.StartsWith($"Сервис судов недоступен ({url})", failure.Message);
+    }
 }

@@ -15,11 +15,7 @@ public sealed class CourtsApiServer : IDisposable
 
     public CourtsApiServer()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/";
-        listener.Stop();
-
+        Url = FreeLoopbackUrl();
         var dll = typeof(CourtsApiServer).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .Single(a => a.Key == "CourtsApiPath").Value!;
         var start = new ProcessStartInfo("dotnet") { ArgumentList = { dll, "--urls", Url, "--Logging:LogLevel:Default=Warning" } };
@@ -42,6 +38,18 @@ public sealed class CourtsApiServer : IDisposable
     }
 
     public string Url { get; }
+
+    /// <summary>
+    /// An address on 127.0.0.1 at a port that nothing listens on.
+    /// </summary>
+    public static string FreeLoopbackUrl()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/";
+        listener.Stop();
+        return url;
+    }
 
     public void Dispose()
     {

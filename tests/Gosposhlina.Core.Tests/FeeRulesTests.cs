@@ -1,5 +1,6 @@
 using Gosposhlina.Core.Calculation;
 using Gosposhlina.Core.Formatting;
+using Gosposhlina.Core.Law;
 using Gosposhlina.Core.Models;
 
 namespace Gosposhlina.Core.Tests;
@@ -121,5 +122,21 @@ public class FeeRulesTests
         Assert.False(AmountTextParser.TryParseAmount("−12", out _));
         Assert.Equal("100000\n2500.5", AmountTextParser.ExtractLines("иск 100 000 руб. и 2 500,5").Replace("\r", ""));
         Assert.Equal("1 234 567,5 ₽", MoneyFormatter.FormatRub(1_234_567.5));
+    }
+
+    [Fact]
+    public void Law_search_skips_blank_queries_ignores_case_and_gives_one_hit_a_line()
+    {
+        var law = new LawTextProvider();
+        Assert.Empty(law.FindMatches("   "));
+
+        var matches = law.FindMatches("ДЛЯ ФИЗИЧЕСКИХ ЛИЦ");
+        var hits = law.Search("для физических лиц");
+        Assert.Equal(matches.Count, hits.Count);
+        Assert.True(hits.Count > 1);
+
+        var lineHits = law.Search("рублей");
+        Assert.Equal(lineHits.Count, lineHits.Select(h => h.LineNumber).Distinct().Count());
+        Assert.True(law.FindMatches("рублей").Count > lineHits.Count);
     }
 }

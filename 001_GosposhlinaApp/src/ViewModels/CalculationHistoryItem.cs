@@ -28,7 +28,7 @@ public sealed class CalculationHistoryItem
         CultureInfo.GetCultureInfo("ru-RU"));
 
     /// <summary>
-    /// A stored amount wins over any status. With no amount, Invalid or TooLarge shows as
+    /// A stored amount wins over any status. With no amount, InvalidInput or NotApplicable shows as
     /// unavailable and anything else shows a dash.
     /// </summary>
     private static string FormatFee(decimal? amount, FeeResultStatus? status) =>

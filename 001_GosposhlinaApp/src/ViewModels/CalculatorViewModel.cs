@@ -130,7 +130,7 @@ public sealed partial class CalculatorViewModel : ObservableObject, IDisposable
     private static decimal? FeeAmount(FeeResult? result) => result is { IsSuccess: true } ? (decimal?)result.Amount : null;
     private static string FeeDisplay(FeeResult? result) => result is null ? "—" : result.IsSuccess ? MoneyFormatter.FormatRub(result.Amount) : "Недоступен";
     /// <summary>
-    /// An order-required failure shows the order limit. Any other failure asks the user to check
+    /// A NotApplicable failure shows the order limit. Any other failure asks the user to check
     /// the claim amount.
     /// </summary>
     private static string FeeWarning(FeeResult? result, string orderLimit) => result is { IsSuccess: false } ? result.Status != FeeResultStatus.NotApplicable ? "Проверьте цену иска" : $"Приказ: до {orderLimit} ₽" : "";
