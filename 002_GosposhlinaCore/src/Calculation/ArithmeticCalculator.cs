@@ -54,7 +54,7 @@ public sealed class ArithmeticCalculator
                     Operator(token);
                     return false;
                 case "=":
-                    Equals();
+                    Evaluate();
                     return true;
                 case "%":
                     SetResult(_operator is "+" or "−" ? _accumulator!.Value * Value / 100M : Value / 100M, Format(Value) + "%");
@@ -172,7 +172,7 @@ public sealed class ArithmeticCalculator
         Expression = $"{Format(Value)} {token}";
     }
 
-    private void Equals()
+    private void Evaluate()
     {
         if (_operator is not null)
             (_lastOperator, _lastOperand) = (_operator, Value);
