@@ -99,23 +99,10 @@ public sealed partial class AppSettingsService : ObservableObject
 
     public void SaveMassInput()
     {
-        Directory.CreateDirectory(AppDataStore.Current.LocalPath);
-        var target = MassInputPath;
-        var temp = target + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        try
-        {
-            File.WriteAllText(temp, MassInput);
-            // Overwriting by move leaves the target with either the old text or the complete new
-            // text. The legacy setting is removed only after the move succeeds.
-            File.Move(temp, target, true);
-            _settings.Values.Remove(MassInputKey);
-        }
-        finally
-        {
-            // Removes the temp file when the write or move throws. After a successful move it no
-            // longer exists.
-            if (File.Exists(temp)) File.Delete(temp);
-        }
+        // The file holds either the old text or the complete new text. The legacy setting is
+        // removed only after the write succeeds.
+        AppDataStore.WriteFile(Path.GetFileName(MassInputPath), MassInput);
+        _settings.Values.Remove(MassInputKey);
     }
 
     private static TEnum LoadEnum<TEnum>(string key, TEnum fallback) where TEnum : struct, Enum
