@@ -108,6 +108,43 @@ public class DistributionTests
         Assert.Equal(2_400, Assert.Single(DistributionCalculator.Calculate(_case)).Amount);
     }
 
+    /// <summary>
+    /// A higher stage that changed the decision, with its complaint by the defendant and the copy
+    /// of the original claim holding the new result, as SyncComplaintStage and SyncMirrors add them.
+    /// </summary>
+    private ProceedingStage AddChangingStage(StageType type, Guid parentId, ClaimType complaintType, ClaimResultStatus status, double satisfied)
+    {
+        var stage = new ProceedingStage { StageType = type, ParentStageId = parentId, EffectOnPreviousResult = EffectOnPreviousResult.Changed };
+        _case.Stages.Add(stage);
+        _case.Claims.Add(new Claim
+        {
+            StageId = stage.Id, ClaimType = complaintType, ClaimantParticipantId = Defendant.Id,
+            RespondentParticipantIds = [Claimant.Id], IsMonetary = false, ResultStatus = ClaimResultStatus.SatisfiedFully
+        });
+        _case.Claims.Add(new Claim
+        {
+            StageId = stage.Id, ClaimType = ClaimType.OriginalClaim, ClaimantParticipantId = Claimant.Id, RespondentParticipantIds = [Defendant.Id],
+            Subject = OriginalClaim.Subject, AmountClaimed = OriginalClaim.AmountClaimed, AmountSatisfied = satisfied, ResultStatus = status
+        });
+        return stage;
+    }
+
+    [Fact]
+    public void The_new_result_of_a_changed_appeal_or_cassation_replaces_the_first_instance_result()
+    {
+        OriginalClaim.AmountClaimed = 200_000;
+        OriginalClaim.AmountSatisfied = 100_000;
+        AddExpense(ExpenseType.StateDuty, 7_000, Claimant, OriginalClaim, FirstStage);
+        var appeal = AddChangingStage(StageType.Appeal, FirstStage, ClaimType.AppealComplaint, ClaimResultStatus.SatisfiedPartially, 50_000);
+        Assert.Equal((Defendant.Id, Claimant.Id, 1_750d), Row(Assert.Single(DistributionCalculator.Calculate(_case))));
+
+        // The appeal left the decision unchanged, so its copy is gone; the cassation hangs off it.
+        appeal.EffectOnPreviousResult = EffectOnPreviousResult.NoChange;
+        _case.Claims.RemoveAll(c => c.StageId == appeal.Id && c.ClaimType == ClaimType.OriginalClaim);
+        AddChangingStage(StageType.Cassation, appeal.Id, ClaimType.CassationComplaint, ClaimResultStatus.Rejected, 0);
+        Assert.Empty(DistributionCalculator.Calculate(_case));
+    }
+
     [Fact]
     public void Two_defendants_split_equally_by_ownership_share_or_each_owe_the_whole_solidarily()
     {

@@ -38,11 +38,12 @@ public static class DistributionCalculator
         for (int index = 0; index < prepared.Stages.Count; index++)
         {
             ProceedingStage stage = prepared.Stages[index];
-            // Only stages that have an explicit parent and that terminated the case or left it
-            // without consideration go through the copy replacement. All other stages keep their
-            // effect for ApplyingStageEffects.
+            // Only stages that have an explicit parent and that terminated the case, left it
+            // without consideration or carry copies of the original claims go through the copy
+            // replacement. All other stages keep their effect for ApplyingStageEffects.
             if (!stage.ParentStageId.HasValue || stage.EffectOnPreviousResult is
-                    not (EffectOnPreviousResult.Terminated or EffectOnPreviousResult.LeftWithoutConsideration))
+                    not (EffectOnPreviousResult.Terminated or EffectOnPreviousResult.LeftWithoutConsideration)
+                && !prepared.Claims.Any(c => c.StageId == stage.Id && c.ClaimType == ClaimType.OriginalClaim))
                 continue;
 
             // Жалоба также может создать видимое требование-копию первой инстанции.
@@ -71,8 +72,8 @@ public static class DistributionCalculator
                 }
             }
 
-            // Исходная стадия не меняет достигнутый результат, а нужна только
-            // для связки с прекращённым требованием.
+            // Результат копий уже перенесён на исходные требования, поэтому стадия
+            // больше не меняет достигнутый результат.
             prepared.Stages[index].EffectOnPreviousResult = EffectOnPreviousResult.NoChange;
         }
         // Removal happens after the loop, so the claim indexes used inside the loop stay valid.
