@@ -38,19 +38,19 @@ public static class DistributionCalculator
         for (int index = 0; index < prepared.Stages.Count; index++)
         {
             ProceedingStage stage = prepared.Stages[index];
+            List<Claim> mirrors = prepared.Claims.Where(c => c.StageId == stage.Id && c.ClaimType == ClaimType.OriginalClaim).ToList();
             // Only stages that have an explicit parent and that terminated the case, left it
             // without consideration or carry copies of the original claims go through the copy
             // replacement. All other stages keep their effect for ApplyingStageEffects.
             if (!stage.ParentStageId.HasValue || stage.EffectOnPreviousResult is
                     not (EffectOnPreviousResult.Terminated or EffectOnPreviousResult.LeftWithoutConsideration)
-                && !prepared.Claims.Any(c => c.StageId == stage.Id && c.ClaimType == ClaimType.OriginalClaim))
+                && mirrors.Count == 0)
                 continue;
 
             // Жалоба также может создать видимое требование-копию первой инстанции.
             // Его нужно заменить исходным требованием, чтобы жалобное требование и
             // копия не менялись статус два раза по разным правилам.
-            foreach (Claim mirror in prepared.Claims
-                         .Where(c => c.StageId == stage.Id && c.ClaimType == ClaimType.OriginalClaim).ToList())
+            foreach (Claim mirror in mirrors)
             {
                 mirrorIdsToRemove.Add(mirror.Id);
                 // The source claim is matched by claimant and subject text at the first instance.
