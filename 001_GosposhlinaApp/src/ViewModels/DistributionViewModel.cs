@@ -1038,7 +1038,9 @@ public sealed partial class DistributionViewModel : ObservableObject
                 Result = StageResult.Rejected,
                 EffectOnPreviousResult = EffectOnPreviousResult.NoChange
             };
-            _case.Stages.Add(stage);
+            // The Core applies stages in list order, so a new appeal goes before an existing cassation.
+            var cassationIndex = _case.Stages.FindIndex(s => s.StageType == StageType.Cassation);
+            _case.Stages.Insert(stageType == StageType.Appeal && cassationIndex >= 0 ? cassationIndex : _case.Stages.Count, stage);
             // A new stage inherits participant roles from its parent stage.
             CopyRolesToStage(stage.Id, parentStageId);
         }
