@@ -106,6 +106,10 @@ public class DistributionTests
         complaint.ResultStatus = ClaimResultStatus.Rejected;
         _case.AllocationRules[^1].RuleType = AllocationRuleType.ProportionalToSatisfiedClaims;
         Assert.Equal(2_400, Assert.Single(DistributionCalculator.Calculate(_case)).Amount);
+
+        // An appeal that terminated the case, with no copy of the claim, still ends the claim.
+        appeal.EffectOnPreviousResult = EffectOnPreviousResult.Terminated;
+        Assert.Equal(ClaimResultStatus.Terminated, DistributionCalculator.PrepareCase(_case).Claims[0].ResultStatus);
     }
 
     /// <summary>

@@ -50,16 +50,18 @@ public static class DistributionCalculator
             // Жалоба также может создать видимое требование-копию первой инстанции.
             // Его нужно заменить исходным требованием, чтобы жалобное требование и
             // копия не менялись статус два раза по разным правилам.
+            bool resultMoved = false;
             foreach (Claim mirror in mirrors)
             {
                 mirrorIdsToRemove.Add(mirror.Id);
                 // The source claim is matched by claimant and subject text at the first instance.
-                // If no source is found, the copy is still removed and its result is lost.
+                // If no source is found, the copy is still removed and the stage keeps its effect.
                 int sourceIndex = prepared.Claims.FindIndex(c =>
                     c.StageId == firstInstanceId && c.ClaimType == ClaimType.OriginalClaim
                     && c.ClaimantParticipantId == mirror.ClaimantParticipantId && c.Subject == mirror.Subject);
                 if (sourceIndex >= 0)
                 {
+                    resultMoved = true;
                     Claim source = prepared.Claims[sourceIndex];
                     source.ResultStatus = mirror.ResultStatus;
                     source.AmountClaimed = mirror.AmountClaimed;
@@ -73,8 +75,10 @@ public static class DistributionCalculator
             }
 
             // Результат копий уже перенесён на исходные требования, поэтому стадия
-            // больше не меняет достигнутый результат.
-            prepared.Stages[index].EffectOnPreviousResult = EffectOnPreviousResult.NoChange;
+            // больше не меняет достигнутый результат. Без перенесённой копии (например,
+            // прекращение производства) стадия сохраняет своё действие.
+            if (resultMoved)
+                prepared.Stages[index].EffectOnPreviousResult = EffectOnPreviousResult.NoChange;
         }
         // Removal happens after the loop, so the claim indexes used inside the loop stay valid.
         if (mirrorIdsToRemove.Count > 0)
