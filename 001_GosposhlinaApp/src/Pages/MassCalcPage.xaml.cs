@@ -85,8 +85,9 @@ namespace Gosposhlina.App.Pages
                 }
 
                 box.SelectedText = lines;
-                // Puts the caret after the inserted text, including any added line breaks.
-                box.SelectionStart = selectionStart + lines.Length;
+                // Puts the caret after the inserted text, including any added line breaks; the box
+                // keeps each line break as one character.
+                box.SelectionStart = selectionStart + lines.Replace("\r\n", "\r").Length;
                 box.SelectionLength = 0;
                 Vm.PasteStatus = "";
             }

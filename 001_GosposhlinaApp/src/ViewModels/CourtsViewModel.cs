@@ -124,9 +124,9 @@ public sealed partial class CourtsViewModel : ObservableObject
 
         try
         {
-            // Continuations may run on a pool thread, so collection and property updates go
-            // through RunOnUi.
-            var types = await AppServices.Courts.GetCourtTypesAsync().ConfigureAwait(false);
+            // The continuation comes back to the UI thread, so the type list is rebuilt and the
+            // search below started there, not beside it on a pool thread.
+            var types = await AppServices.Courts.GetCourtTypesAsync();
             RunOnUi(() =>
             {
                 _types.Clear();
@@ -226,8 +226,8 @@ public sealed partial class CourtsViewModel : ObservableObject
         }
         finally
         {
-            // This also runs after a cancellation and after the early return above.
-            RunOnUi(() => IsBusy = false);
+            // A search replaced by a newer one leaves the busy flag to that search.
+            if (!ct.IsCancellationRequested) RunOnUi(() => IsBusy = false);
         }
     }
 

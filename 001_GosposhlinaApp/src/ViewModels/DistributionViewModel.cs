@@ -389,7 +389,7 @@ public sealed partial class DistributionViewModel : ObservableObject
         };
 
         var firstStageId = _case.Stages[0].Id;
-        var sideGroupId = _case.SideGroups.FirstOrDefault(g => g.SideType == SideType.ClaimantSide)?.Id ?? _case.SideGroups.Last().Id;
+        var sideGroupId = _case.SideGroups.FirstOrDefault(g => g.SideType == SideType.DefendantSide)?.Id ?? _case.SideGroups.Last().Id;
 
         var claimantParty = GetClaimant();
         claimantParty.Name = string.IsNullOrWhiteSpace(ClaimantName) ? "Истец" : ClaimantName.Trim();
