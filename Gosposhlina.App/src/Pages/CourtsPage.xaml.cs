@@ -2,9 +2,8 @@ namespace Gosposhlina.App.Pages {
     using Gosposhlina.App.ViewModels;
     using Microsoft.UI.Xaml;
     using Microsoft.UI.Xaml.Controls;
-    using Microsoft.UI.Xaml.Navigation;
 
-    public sealed partial class CourtsPage : Microsoft.UI.Xaml.Controls.Page {
+    public sealed partial class CourtsPage : Page {
         public CourtsViewModel Vm { get; } = new();
 
         public CourtsPage() {
@@ -14,10 +13,10 @@ namespace Gosposhlina.App.Pages {
         /// <summary>
         /// This is public and static so x:Bind function bindings in the page markup can call it.
         /// </summary>
-        public static Microsoft.UI.Xaml.Visibility BoolToVisibility(bool value) =>
+        public static Visibility BoolToVisibility(bool value) =>
             value ? Visibility.Visible : Visibility.Collapsed;
 
-        public static Microsoft.UI.Xaml.Visibility InvertBoolToVisibility(bool value) =>
+        public static Visibility InvertBoolToVisibility(bool value) =>
             value ? Visibility.Collapsed : Visibility.Visible;
 
         /// <summary>

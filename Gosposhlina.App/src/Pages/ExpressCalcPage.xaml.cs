@@ -1,18 +1,15 @@
+using Gosposhlina.App.ViewModels;
+using Microsoft.UI.Xaml.Controls;
+
 namespace Gosposhlina.App.Pages
 {
-    /// <summary>
-    /// ExpressCalcPage
-    /// </summary>
-    public sealed partial class ExpressCalcPage : global::Microsoft.UI.Xaml.Controls.Page
+    public sealed partial class ExpressCalcPage : Page
     {
         public ExpressCalcPage()
         {
             InitializeComponent();
         }
 
-        /// <summary>
-        /// Gets an instance of the ExpressCalcViewModel
-        /// </summary>
-        public global::Gosposhlina.App.ViewModels.ExpressCalcViewModel Vm { get; } = new global::Gosposhlina.App.ViewModels.ExpressCalcViewModel();
+        public ExpressCalcViewModel Vm { get; } = new();
     }
 }
