@@ -1,12 +1,4 @@
-using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.Text.Encodings.Web;
-using System.Text.Json;
 using Gosposhlina.Core.Calculation;
-using Windows.Storage;
-using Windows.Storage.Pickers;
-using WinRT.Interop;
 
 namespace Gosposhlina.App.Services
 {

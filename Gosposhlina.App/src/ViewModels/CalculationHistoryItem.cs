@@ -1,8 +1,5 @@
-using System.CodeDom.Compiler;
 using System.Globalization;
-using System.Runtime.CompilerServices;
 using Gosposhlina.App.Services;
-using Gosposhlina.Core;
 using Gosposhlina.Core.Formatting;
 using Gosposhlina.Core.Models;
 
@@ -50,7 +47,7 @@ public sealed class CalculationHistoryItem
             }
 
             var text = $"{(request.IsCourtOrder ? "Приказ" : "Иск")} · " +
-                       $"{(request.PayerType == Core.Models.LawType.Individual ? "ФЛ" : "ЮЛ")}" +
+                       $"{(request.PayerType == LawType.Individual ? "ФЛ" : "ЮЛ")}" +
                        $"{(request.IsConsumerProtection ? " · ЗПП (СОЮ)" : "")}\n" +
                        $"Госпошлина в СОЮ: {FormatFee(Entry.FeeAmount, Entry.FeeStatus)}";
             var arbitrazh = Entry.ArbitrazhFee;
