@@ -9,19 +9,16 @@ public sealed class CourtListItemViewModel
 {
     public CourtListItemViewModel(Court court)
     {
-        cl = court;
-        Court = cl;
+        Court = court;
     }
-
-    private readonly Court cl;
 
     public Court Court { get; }
 
-    public string Name => cl.Name;
-    public string Code => cl.CodeOrDash;
-    public string Type => cl.TypeLabel;
+    public string Name => Court.Name;
+    public string Code => Court.CodeOrDash;
+    public string Type => Court.TypeLabel;
     /// <summary>
     /// Null, empty or whitespace-only addresses display as a dash, so the column never shows blank.
     /// </summary>
-    public string Address => string.IsNullOrWhiteSpace(cl.Address) ? "—" : cl.Address;
+    public string Address => string.IsNullOrWhiteSpace(Court.Address) ? "—" : Court.Address;
 }

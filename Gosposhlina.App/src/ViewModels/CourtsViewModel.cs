@@ -39,37 +39,37 @@ public sealed partial class CourtsViewModel : ObservableObject
 
     private readonly List<CourtTypeInfo> _types = [];
 
-    [ObservablePropertyAttribute] private string _query = "";
-    [ObservablePropertyAttribute] private int _typeFilterIndex;
-    [ObservablePropertyAttribute] private bool _isBusy;
-    [ObservablePropertyAttribute] private string _status = "";
-    [ObservablePropertyAttribute] private string _error = "";
-    [ObservablePropertyAttribute] private bool _hasError;
+    [ObservableProperty] private string _query = "";
+    [ObservableProperty] private int _typeFilterIndex;
+    [ObservableProperty] private bool _isBusy;
+    [ObservableProperty] private string _status = "";
+    [ObservableProperty] private string _error = "";
+    [ObservableProperty] private bool _hasError;
 
-    [ObservablePropertyAttribute] private bool _hasSelection;
-    [ObservablePropertyAttribute] private Court? _selected;
-    [ObservablePropertyAttribute] private string _detailTitle = "";
-    [ObservablePropertyAttribute] private string _detailType = "";
-    [ObservablePropertyAttribute] private string _detailCode = "";
-    [ObservablePropertyAttribute] private string _detailAddress = "";
-    [ObservablePropertyAttribute] private string _detailWebsite = "";
-    [ObservablePropertyAttribute] private string _detailPhone = "";
-    [ObservablePropertyAttribute] private string _detailEmail = "";
-    [ObservablePropertyAttribute] private string _detailHierarchy = "";
-    [ObservablePropertyAttribute] private string _detailReceiver = "";
-    [ObservablePropertyAttribute] private string _detailInn = "";
-    [ObservablePropertyAttribute] private string _detailKpp = "";
-    [ObservablePropertyAttribute] private string _detailBank = "";
-    [ObservablePropertyAttribute] private string _detailBik = "";
-    [ObservablePropertyAttribute] private string _detailAccount = "";
-    [ObservablePropertyAttribute] private string _detailCorr = "";
-    [ObservablePropertyAttribute] private string _detailOktmo = "";
-    [ObservablePropertyAttribute] private string _detailKbk = "";
+    [ObservableProperty] private bool _hasSelection;
+    [ObservableProperty] private Court? _selected;
+    [ObservableProperty] private string _detailTitle = "";
+    [ObservableProperty] private string _detailType = "";
+    [ObservableProperty] private string _detailCode = "";
+    [ObservableProperty] private string _detailAddress = "";
+    [ObservableProperty] private string _detailWebsite = "";
+    [ObservableProperty] private string _detailPhone = "";
+    [ObservableProperty] private string _detailEmail = "";
+    [ObservableProperty] private string _detailHierarchy = "";
+    [ObservableProperty] private string _detailReceiver = "";
+    [ObservableProperty] private string _detailInn = "";
+    [ObservableProperty] private string _detailKpp = "";
+    [ObservableProperty] private string _detailBank = "";
+    [ObservableProperty] private string _detailBik = "";
+    [ObservableProperty] private string _detailAccount = "";
+    [ObservableProperty] private string _detailCorr = "";
+    [ObservableProperty] private string _detailOktmo = "";
+    [ObservableProperty] private string _detailKbk = "";
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private bool _canLoadMore;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private string _copyFeedback = "";
 
     public bool HasToken => AppServices.Settings.HasCourtsApiToken;
