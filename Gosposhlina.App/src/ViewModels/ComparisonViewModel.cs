@@ -76,10 +76,10 @@ public sealed partial class ComparisonViewModel : ObservableObject
     {
         // A court order is offered only at the first instance. Consumer protection also requires a
         // general court and an individual payer.
-        var interim = InstanceIndex == 0;
-        var general = CourtIndex == 0;
-        OrderAvailable = interim;
-        ConsumerAvailable = interim && general && PayerIndex == 0;
+        var isFirst = InstanceIndex == 0;
+        var isGeneral = CourtIndex == 0;
+        OrderAvailable = isFirst;
+        ConsumerAvailable = isFirst && isGeneral && PayerIndex == 0;
         // Clearing a flag fires its own change handler and recalculation. The unconditional call
         // below still runs when nothing was cleared.
         if (!OrderAvailable) IsCourtOrder = false;
