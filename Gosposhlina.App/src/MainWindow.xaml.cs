@@ -47,7 +47,7 @@ public sealed partial class MainWindow
         // The expand button toggles the width: below 680 DIP it widens to 1040, otherwise it
         // shrinks back to 400. The height is always 720.
         _calculatorPage.Header.ExpandRequested += (_, _) =>
-            ResizeWindow(RootGrid.ActualWidth < 680 ? 1040 : 400, 720);
+            ResizeWindow(RootGrid.ActualWidth < CalculatorPage.WideLayoutMinWidth ? 1040 : 400, 720);
 
         // _ready is set only after the first navigation, so setting SelectedItem below raises
         // SelectionChanged and opens the saved section.
