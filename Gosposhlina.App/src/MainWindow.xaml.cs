@@ -8,7 +8,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
-using System.Runtime.CompilerServices;
 using Windows.Graphics;
 using WinRT.Interop;
 
@@ -96,7 +95,7 @@ public sealed partial class MainWindow
             if (DesktopAcrylicController.IsSupported())
             {
                 SystemBackdrop = new Microsoft.UI.Xaml.Media.DesktopAcrylicBackdrop();
-                BackdropFallback.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
+                BackdropFallback.Visibility = Visibility.Collapsed;
                 StartupLog.Write("Backdrop: DesktopAcrylic");
                 return;
             }
@@ -104,7 +103,7 @@ public sealed partial class MainWindow
             if (MicaController.IsSupported())
             {
                 SystemBackdrop = new Microsoft.UI.Xaml.Media.MicaBackdrop();
-                BackdropFallback.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
+                BackdropFallback.Visibility = Visibility.Collapsed;
                 StartupLog.Write("Backdrop: Mica");
                 return;
             }
@@ -171,9 +170,9 @@ public sealed partial class MainWindow
         // Any theme name other than Light or Dark follows the system theme.
         RootGrid.RequestedTheme = AppServices.Settings.ThemeName switch
         {
-            "Light" => Microsoft.UI.Xaml.ElementTheme.Light,
-            "Dark" => Microsoft.UI.Xaml.ElementTheme.Dark,
-            _ => Microsoft.UI.Xaml.ElementTheme.Default,
+            "Light" => ElementTheme.Light,
+            "Dark" => ElementTheme.Dark,
+            _ => ElementTheme.Default,
         };
         UpdateTitleBarColors();
     }
@@ -182,7 +181,7 @@ public sealed partial class MainWindow
     private void UpdateTitleBarColors()
     {
         var titleBar = AppWindow.TitleBar;
-        var dark = RootGrid.ActualTheme == Microsoft.UI.Xaml.ElementTheme.Dark;
+        var dark = RootGrid.ActualTheme == ElementTheme.Dark;
 
         // Transparent button backgrounds let the backdrop show through. Hover and pressed states
         // use alpha 24 and 40 tints of the foreground colour.
@@ -302,17 +301,17 @@ public sealed partial class MainWindow
         }
         else
         {
-            var row = new Microsoft.UI.Xaml.Controls.Grid
+            var row = new Grid
             {
                 Height = 44,
-                Margin = isSettingsPage ? new Microsoft.UI.Xaml.Thickness(8, 0, 8, 0) : new Microsoft.UI.Xaml.Thickness(0),
+                Margin = isSettingsPage ? new Thickness(8, 0, 8, 0) : new Thickness(0),
             };
-            var title = new Microsoft.UI.Xaml.Controls.TextBlock
+            var title = new TextBlock
             {
                 Text = isSettingsPage ? "Настройки" : (selected as NavigationViewItem)?.Content?.ToString(),
-                Style = (Microsoft.UI.Xaml.Style)Microsoft.UI.Xaml.Application.Current.Resources["SubtitleTextBlockStyle"],
-                VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment.Center,
-                TextTrimming = Microsoft.UI.Xaml.TextTrimming.CharacterEllipsis,
+                Style = (Style)Application.Current.Resources["SubtitleTextBlockStyle"],
+                VerticalAlignment = VerticalAlignment.Center,
+                TextTrimming = TextTrimming.CharacterEllipsis,
             };
             AutomationProperties.SetAutomationId(title, "SectionTitle");
             row.Children.Add(title);
