@@ -4,6 +4,7 @@ using Gosposhlina.App.Helpers;
 using Gosposhlina.App.Services;
 using Gosposhlina.Core.Distribution;
 using Gosposhlina.Core.Formatting;
+using Gosposhlina.Core.Models;
 using System.Collections.ObjectModel;
 
 namespace Gosposhlina.App.ViewModels;
@@ -187,7 +188,7 @@ public sealed partial class DistributionViewModel : ObservableObject
         // Fills in the calculator fee only when the appeal is switched on outside loading and no
         // positive amount is set yet.
         if (!_loading && value && AppealDutyAmount <= 0)
-            AppealDutyAmount = ComputeComplaintFee(Gosposhlina.Core.Models.InstanceType.Appeal);
+            AppealDutyAmount = ComputeComplaintFee(InstanceType.Appeal);
         Touch();
     }
 
@@ -200,7 +201,7 @@ public sealed partial class DistributionViewModel : ObservableObject
     partial void OnHasCassationChanged(bool value)
     {
         if (!_loading && value && CassationDutyAmount <= 0)
-            CassationDutyAmount = ComputeComplaintFee(Gosposhlina.Core.Models.InstanceType.Cassation);
+            CassationDutyAmount = ComputeComplaintFee(InstanceType.Cassation);
         Touch();
     }
 
@@ -371,10 +372,10 @@ public sealed partial class DistributionViewModel : ObservableObject
     private void SyncDutyFromCalculator()
     {
         // Index 1 maps to general courts; every other court system is priced as arbitration.
-        var courtType = CourtSystemIndex == 1 ? Gosposhlina.Core.Models.CourtType.CommonJurisdiction : Gosposhlina.Core.Models.CourtType.Arbitrazh;
-        var result = AppServices.Calculator.Calculate(new Gosposhlina.Core.Models.FeeRequest(
-            AppServices.Settings.FeeMode, courtType, Gosposhlina.Core.Models.InstanceType.First, false, false,
-            Gosposhlina.Core.Models.LawType.Individual, ClaimAmount, false));
+        var courtType = CourtSystemIndex == 1 ? CourtType.CommonJurisdiction : CourtType.Arbitrazh;
+        var result = AppServices.Calculator.Calculate(new FeeRequest(
+            AppServices.Settings.FeeMode, courtType, InstanceType.First, false, false,
+            LawType.Individual, ClaimAmount, false));
         StateDutyAmount = result.Amount;
     }
 
@@ -478,7 +479,7 @@ public sealed partial class DistributionViewModel : ObservableObject
             AppealDutyAmount,
             AppealMirrorSatisfied,
             AppealMirrorResultIndex,
-            Gosposhlina.Core.Models.InstanceType.Appeal,
+            InstanceType.Appeal,
             "Апелляционная жалоба");
 
         SyncComplaintStage(
@@ -491,7 +492,7 @@ public sealed partial class DistributionViewModel : ObservableObject
             CassationDutyAmount,
             CassationMirrorSatisfied,
             CassationMirrorResultIndex,
-            Gosposhlina.Core.Models.InstanceType.Cassation,
+            InstanceType.Cassation,
             "Кассационная жалоба");
 
         // Runs last so the mode also reaches rules created by the steps above. It overwrites the
@@ -839,12 +840,12 @@ public sealed partial class DistributionViewModel : ObservableObject
     private Guid FirstInstanceStageId()
         => _case.Stages.FirstOrDefault(s => s.StageType == StageType.FirstInstance)?.Id ?? _case.Stages[0].Id;
 
-    private double ComputeComplaintFee(Gosposhlina.Core.Models.InstanceType instance)
+    private double ComputeComplaintFee(InstanceType instance)
     {
-        var courtType = CourtSystemIndex == 1 ? Gosposhlina.Core.Models.CourtType.CommonJurisdiction : Gosposhlina.Core.Models.CourtType.Arbitrazh;
-        var result = AppServices.Calculator.Calculate(new Gosposhlina.Core.Models.FeeRequest(
+        var courtType = CourtSystemIndex == 1 ? CourtType.CommonJurisdiction : CourtType.Arbitrazh;
+        var result = AppServices.Calculator.Calculate(new FeeRequest(
             AppServices.Settings.FeeMode, courtType, instance, false, false,
-            Gosposhlina.Core.Models.LawType.Individual, 0, false));
+            LawType.Individual, 0, false));
         return result.Amount;
     }
 
@@ -865,7 +866,7 @@ public sealed partial class DistributionViewModel : ObservableObject
             }
             var appealDuty = _case.Expenses.FirstOrDefault(e => e.ExpenseType == ExpenseType.StateDuty && e.StageId == appeal.Id);
             // Without a stored duty, the calculator fee is used.
-            AppealDutyAmount = appealDuty?.DistributableAmount ?? ComputeComplaintFee(Gosposhlina.Core.Models.InstanceType.Appeal);
+            AppealDutyAmount = appealDuty?.DistributableAmount ?? ComputeComplaintFee(InstanceType.Appeal);
 
             var mirror = _case.Claims.FirstOrDefault(c => c.StageId == appeal.Id && c.ClaimType == ClaimType.OriginalClaim);
             if (mirror != null)
@@ -894,7 +895,7 @@ public sealed partial class DistributionViewModel : ObservableObject
                 CassationFilerIndex = filerId2 == claimant.Id ? 1 : 0;
             }
             var cassationDuty = _case.Expenses.FirstOrDefault(e => e.ExpenseType == ExpenseType.StateDuty && e.StageId == cassation.Id);
-            CassationDutyAmount = cassationDuty?.DistributableAmount ?? ComputeComplaintFee(Gosposhlina.Core.Models.InstanceType.Cassation);
+            CassationDutyAmount = cassationDuty?.DistributableAmount ?? ComputeComplaintFee(InstanceType.Cassation);
 
             var mirror = _case.Claims.FirstOrDefault(c => c.StageId == cassation.Id && c.ClaimType == ClaimType.OriginalClaim);
             if (mirror != null)
@@ -1008,7 +1009,7 @@ public sealed partial class DistributionViewModel : ObservableObject
         double dutyAmount,
         double mirrorSatisfied,
         int mirrorResultIndex,
-        Gosposhlina.Core.Models.InstanceType instance,
+        InstanceType instance,
         string subject)
     {
         var stages = _case.Stages.Where(s => s.StageType == stageType).ToList();
@@ -1086,7 +1087,7 @@ public sealed partial class DistributionViewModel : ObservableObject
     }
 
     private void EnsureComplaintDuty(Guid stageId, Guid complaintId, Guid filerId, DutyBasis dutyBasis,
-        double dutyAmount, Gosposhlina.Core.Models.InstanceType instance, ClaimResultStatus complaintResult)
+        double dutyAmount, InstanceType instance, ClaimResultStatus complaintResult)
     {
         // A duty of zero or less falls back to the calculator fee.
         var amount = dutyAmount > 0 ? dutyAmount : ComputeComplaintFee(instance);
