@@ -94,7 +94,7 @@ public sealed partial class DistributionViewModel : ObservableObject
     [ObservableProperty] private bool _hasAppeal;
     [ObservableProperty] private int _appealFilerIndex;           // 0 — ответчик, 1 — истец
     public string[] FilerOptions { get; } = new[] { "Ответчик", "Истец" };
-    [ObservableProperty] private int _appealEffectIndex;          // 0 — без изменения, 1 — изменено, 2 — отменено с новым рещением
+    [ObservableProperty] private int _appealEffectIndex;          // 0 — без изменения, 1 — изменено, 2 — отменено с новым решением
     /// <summary>
     /// Order must match EffectToIndex and IndexToEffect.
     /// </summary>
@@ -889,10 +889,10 @@ public sealed partial class DistributionViewModel : ObservableObject
         {
             CassationEffectIndex = EffectToIndex(cassation.EffectOnPreviousResult);
             var cassational = _case.Claims.FirstOrDefault(c => c.StageId == cassation.Id && c.ClaimType == ClaimType.CassationComplaint);
-            if (cassational?.ClaimantParticipantId is { } filerId2)
+            if (cassational?.ClaimantParticipantId is { } filerId)
             {
                 var claimant = GetClaimant();
-                CassationFilerIndex = filerId2 == claimant.Id ? 1 : 0;
+                CassationFilerIndex = filerId == claimant.Id ? 1 : 0;
             }
             var cassationDuty = _case.Expenses.FirstOrDefault(e => e.ExpenseType == ExpenseType.StateDuty && e.StageId == cassation.Id);
             CassationDutyAmount = cassationDuty?.DistributableAmount ?? ComputeComplaintFee(InstanceType.Cassation);
@@ -1057,7 +1057,7 @@ public sealed partial class DistributionViewModel : ObservableObject
         // Filer index 1 means the claimant and anything else the first defendant; the respondent
         // is the other side.
         var filer = filerIndex == 1 ? claimant.Id : defendants[0].Id;
-        var counter = filer == claimant.Id ? defendants[0].Id : claimant.Id;
+        var respondent = filer == claimant.Id ? defendants[0].Id : claimant.Id;
 
         var complaint = _case.Claims.FirstOrDefault(c => c.StageId == stage.Id && c.ClaimType == claimType);
         if (complaint == null)
@@ -1073,11 +1073,11 @@ public sealed partial class DistributionViewModel : ObservableObject
         }
         complaint.StageId = stage.Id;
         complaint.ClaimantParticipantId = filer;
-        complaint.RespondentParticipantIds = new List<Guid> { counter };
+        complaint.RespondentParticipantIds = new List<Guid> { respondent };
         complaint.Subject = subject;
         complaint.IsMonetary = false;
-        // The complaint is Rejected when the decision was left unchanged and FullSatisfied
-        // otherwise. PartialSatisfied is never set here.
+        // The complaint is Rejected when the decision was left unchanged and SatisfiedFully
+        // otherwise. SatisfiedPartially is never set here.
         complaint.ResultStatus = effect == EffectOnPreviousResult.NoChange
             ? ClaimResultStatus.Rejected
             : ClaimResultStatus.SatisfiedFully;
