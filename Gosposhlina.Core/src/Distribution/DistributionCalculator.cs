@@ -41,7 +41,7 @@ public static class DistributionCalculator
             List<Claim> mirrors = prepared.Claims.Where(c => c.StageId == stage.Id && c.ClaimType == ClaimType.OriginalClaim).ToList();
             // Only stages that have an explicit parent and that terminated the case, left it
             // without consideration or carry copies of the original claims go through the copy
-            // replacement. All other stages keep their effect for ApplyingStageEffects.
+            // replacement. All other stages keep their effect for ApplyStageEffects.
             if (!stage.ParentStageId.HasValue || stage.EffectOnPreviousResult is
                     not (EffectOnPreviousResult.Terminated or EffectOnPreviousResult.LeftWithoutConsideration)
                 && mirrors.Count == 0)
@@ -78,7 +78,7 @@ public static class DistributionCalculator
             // больше не меняет достигнутый результат. Без перенесённой копии (например,
             // прекращение производства) стадия сохраняет своё действие.
             if (resultMoved)
-                prepared.Stages[index].EffectOnPreviousResult = EffectOnPreviousResult.NoChange;
+                stage.EffectOnPreviousResult = EffectOnPreviousResult.NoChange;
         }
         // Removal happens after the loop, so the claim indexes used inside the loop stay valid.
         if (mirrorIdsToRemove.Count > 0)
@@ -86,7 +86,7 @@ public static class DistributionCalculator
 
         // Stage effects are applied last, after the price changes, so an appeal result overrides
         // the amounts set by a price change.
-        return ApplyingStageEffects(prepared);
+        return ApplyStageEffects(prepared);
     }
 
     /// <summary>
@@ -368,10 +368,9 @@ public static class DistributionCalculator
                 : Clamp(claim.ManualSuccessPercent / 100d)
     };
 
-    private static DistributionCase ApplyingStageEffects(DistributionCase distributionCase)
+    private static DistributionCase ApplyStageEffects(DistributionCase distributionCase)
     {
         // This changes the already-cloned claims in place. No second copy is made.
-        DistributionCase prepared = distributionCase;
         // Stages are applied in list order, so when two stages point at the same parent, the later
         // one decides the claim status.
         foreach (ProceedingStage stage in distributionCase.Stages.Where(s => s.EffectOnPreviousResult != EffectOnPreviousResult.NoChange))
@@ -380,17 +379,17 @@ public static class DistributionCalculator
             if (affectedStageIds.Count == 0)
                 continue;
 
-            for (int index = 0; index < prepared.Claims.Count; index++)
+            for (int index = 0; index < distributionCase.Claims.Count; index++)
             {
-                Claim claim = prepared.Claims[index];
+                Claim claim = distributionCase.Claims[index];
                 // Complaint claims are themselves the content of the higher stage, so the stage
                 // effect is applied only to the claims it reviews.
                 if (!affectedStageIds.Contains(claim.StageId) || IsComplaint(claim.ClaimType))
                     continue;
-                ApplyStageEffect(stage, prepared.Claims[index]);
+                ApplyStageEffect(stage, claim);
             }
         }
-        return prepared;
+        return distributionCase;
     }
 
     private static HashSet<Guid> AffectedStageIds(ProceedingStage stage, DistributionCase distributionCase)
@@ -891,7 +890,7 @@ public static class DistributionCalculator
         List<AllocationResult> keep = results.Where(r => !r.IsSolidary && (r.ToBudget || r.ManualOverride)).ToList();
         // Для каждой пары сохраняются основания, расходы, стадии и требования,
         // чтобы итоговая нетто-строка их не потеряла.
-        Dictionary<ParticipantPair, double> pair = new();
+        Dictionary<ParticipantPair, double> totals = new();
         Dictionary<ParticipantPair, int> rowCounts = new();
         Dictionary<ParticipantPair, AllocationResult> firstRows = new();
         Dictionary<ParticipantPair, List<string>> bases = new();
@@ -901,7 +900,7 @@ public static class DistributionCalculator
         foreach (AllocationResult result in direct)
         {
             ParticipantPair key = new(result.FromParticipantId, result.ToParticipantId);
-            pair[key] = pair.GetValueOrDefault(key) + result.Amount;
+            totals[key] = totals.GetValueOrDefault(key) + result.Amount;
             rowCounts[key] = rowCounts.GetValueOrDefault(key) + 1;
             // The first row seen for a direction supplies the fields that cannot be merged, such
             // as notes, groups and the default formula.
@@ -917,13 +916,13 @@ public static class DistributionCalculator
         }
         List<AllocationResult> netted = new();
         HashSet<ParticipantPair> seen = new();
-        foreach ((ParticipantPair key, double total) in pair)
+        foreach ((ParticipantPair key, double total) in totals)
         {
             ParticipantPair opposite = new(key.To, key.From);
             // Each unordered pair is handled once: after the first direction is processed, both
             // keys are marked as seen.
             if (seen.Contains(key)) continue;
-            double oppositeTotal = pair.GetValueOrDefault(opposite);
+            double oppositeTotal = totals.GetValueOrDefault(opposite);
             // The net is rounded to kopecks before the zero check, so rounding dust from the
             // double sums does not produce a 0.00 row.
             double net = Math.Round(total - oppositeTotal, 2, MidpointRounding.AwayFromZero);
