@@ -1,7 +1,7 @@
 namespace Gosposhlina.Core.Models;
 
 /// <summary>
-/// Результат MVP-калькулятора разницы размера требований.
+/// Результат калькулятора разницы размера требований.
 /// </summary>
 public sealed record FeeDifferenceResult(
     double InitialFee,
